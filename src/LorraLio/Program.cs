@@ -221,9 +221,8 @@ namespace LorraLio
                 // decoded from memory.
                 byte[] buf = File.ReadAllBytes(srcPath);
                 using (System.IO.MemoryStream byteStream = new System.IO.MemoryStream(buf))
+                using (Image image = Image.FromStream(byteStream))
                 {
-
-                    Image image = Image.FromStream(byteStream);
                     int origWidth = image.Width;
                     int origHeight = image.Height;
 
@@ -245,7 +244,10 @@ namespace LorraLio
 
                     // Images at or under toWidth in both dimensions keep their size. Save without
                     // a format writes PNG, because GetThumbnailImage returns an in-memory bitmap.
-                    image.GetThumbnailImage(origWidth, newHeight, () => false, System.IntPtr.Zero).Save(destPath);
+                    using (Image thumbnail = image.GetThumbnailImage(origWidth, newHeight, () => false, System.IntPtr.Zero))
+                    {
+                        thumbnail.Save(destPath);
+                    }
                 }
             }
             catch (System.Exception ex)
