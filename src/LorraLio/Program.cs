@@ -223,7 +223,7 @@ namespace LorraLio
                 using (System.IO.MemoryStream byteStream = new System.IO.MemoryStream(buf))
                 using (Image image = Image.FromStream(byteStream))
                 {
-                    int origWidth = image.Width;
+                    int width = image.Width;
                     int origHeight = image.Height;
 
                     int newWidth = toWidth;
@@ -231,20 +231,20 @@ namespace LorraLio
                     // First the width is capped at toWidth, then the height. With toWidth 32,
                     // 64x48 gives 32x24. 40x100 gives 32x80, and then 12x32, because integer
                     // division truncates 12.8.
-                    if (origWidth > newWidth)
+                    if (width > newWidth)
                     {
-                        newHeight = (origHeight * newWidth) / origWidth;
-                        origWidth = newWidth;
+                        newHeight = (origHeight * newWidth) / width;
+                        width = newWidth;
                     }
                     if (newHeight > newWidth)
                     {
-                        origWidth = (origWidth * newWidth) / newHeight;
+                        width = (width * newWidth) / newHeight;
                         newHeight = newWidth;
                     }
 
                     // Images at or under toWidth in both dimensions keep their size. Save without
                     // a format writes PNG, because GetThumbnailImage returns an in-memory bitmap.
-                    using (Image thumbnail = image.GetThumbnailImage(origWidth, newHeight, () => false, System.IntPtr.Zero))
+                    using (Image thumbnail = image.GetThumbnailImage(width, newHeight, () => false, System.IntPtr.Zero))
                     {
                         thumbnail.Save(destPath);
                     }
