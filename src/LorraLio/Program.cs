@@ -263,12 +263,12 @@ namespace LorraLio
             {
                 byte[] buf = File.ReadAllBytes(srcPath);
 
-                string path = Convert.ToBase64String(buf);
+                string base64 = Convert.ToBase64String(buf);
                 // StreamWriter overwrites any existing file, and WriteLine adds a trailing newline
                 // after the URI.
                 using (StreamWriter writer = new StreamWriter(destPath))
                 {
-                    writer.WriteLine("data:image/png;base64," + path);
+                    writer.WriteLine("data:image/png;base64," + base64);
                 }
             }
             catch (System.Exception ex)
