@@ -166,7 +166,6 @@ namespace LorraLio
                     key.Close();
                 }
 
-                File.Exists(workingDest);
                 // The default picture is used only when no registry value produced a working PNG.
                 if(!File.Exists(workingDest))
                 {
